@@ -9,7 +9,7 @@ public sealed record SyncProgress(
     long BytesTotal,
     int FilesDone,
     int FilesTotal,
-    string Current);
+    string Current = "");
 
 public sealed record SyncResult(string Version, int FilesChecked, int FilesDownloaded, long BytesDownloaded, int FilesRemoved);
 

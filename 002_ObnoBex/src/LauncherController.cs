@@ -340,24 +340,23 @@ public sealed partial class LauncherController : IDisposable
         return new Progress<SyncProgress>(p =>
         {
             // hashing and downloading report for every single file — those would flood the WebView, so throttle them; "done" always goes through
-            if (p.Phase is SyncPhase.Verifying or SyncPhase.Downloading && lastPost.ElapsedMilliseconds < 120) return;
+            if (p.Phase is SyncPhase.Check or SyncPhase.Download && lastPost.ElapsedMilliseconds < 120) return;
             lastPost.Restart();
 
             switch (p.Phase)
             {
-                case SyncPhase.Verifying:
+                case SyncPhase.Check:
                     Launch("sync", percent: Percent(p.BytesDone, p.BytesTotal),
                         message: checkMessage, detail: $"{p.FilesDone} з {p.FilesTotal} файлів");
                     break;
-                case SyncPhase.Downloading:
+                case SyncPhase.Download:
                     var bytesPerSecond = speed.Sample(p.BytesDone);
                     Launch("download", percent: Percent(p.BytesDone, p.BytesTotal),
                         message: downloadMessage,
                         detail: Mb(p.BytesDone) + " / " + Mb(p.BytesTotal) + " МБ"
                                 + (bytesPerSecond > 0 ? $" · {bytesPerSecond / 1_048_576.0:0.0} МБ/с" : ""));
                     break;
-                case SyncPhase.Completed:
-                case SyncPhase.UpToDate:
+                case SyncPhase.Done:
                     Launch("download", percent: 100, message: doneMessage);
                     break;
             }
