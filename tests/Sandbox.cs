@@ -1,0 +1,14 @@
+using System.Runtime.CompilerServices;
+
+// The tests share one sandbox folder (preferences, session), so they run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace ObnoBex.Tests;
+
+static class Sandbox
+{
+    /// <summary>Every test runs with the launcher's data in a temporary sandbox folder.</summary>
+    [ModuleInitializer]
+    internal static void Init() =>
+        Environment.SetEnvironmentVariable("ZENLERA_SANDBOX", Directory.CreateTempSubdirectory("zenlera-").FullName);
+}
