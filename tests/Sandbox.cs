@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 
 // The tests share one sandbox folder (preferences, session), so they run one at a time.
@@ -11,4 +13,13 @@ static class Sandbox
     [ModuleInitializer]
     internal static void Init() =>
         Environment.SetEnvironmentVariable("ZENLERA_SANDBOX", Directory.CreateTempSubdirectory("zenlera-").FullName);
+
+    internal static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
 }

@@ -11,7 +11,7 @@ public sealed class SettingsTests
     {
         var none = LauncherSettings.LoadLayered(Defaults, "/nonexistent/launcher.json");
         Assert.Equal("", none.ManifestUrl);
-        Assert.Empty(none.Links.Keys.Where(k => none.GetLink(k) is not null));
+        Assert.DoesNotContain(none.Links.Keys, k => none.GetLink(k) is not null);
 
         var path = Path.GetTempFileName();
         File.WriteAllText(path, """{ "serverAddress": "127.0.0.1:4000", "links": { "site": "https://site.test/" } }""");
