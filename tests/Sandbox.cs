@@ -4,6 +4,8 @@ using System.Runtime.CompilerServices;
 
 // The tests share one sandbox folder (preferences, session), so they run one at a time.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
+// The game client and the launcher in these tests are shell scripts.
+[assembly: System.Runtime.Versioning.SupportedOSPlatform("linux")]
 
 namespace ObnoBex.Tests;
 
