@@ -47,6 +47,10 @@ public sealed class AuthTests
             _ => { }, TimeSpan.FromSeconds(10), default);
         Assert.Equal("42", session.DiscordId);
         Assert.Equal(AuthClient.SessionStatus.Valid, (await _auth.CheckDetailedAsync(session.Token, default)).Status);
+
+        var denied = await Assert.ThrowsAsync<AuthException>(() => _auth.SignInAsync(new DiscordApp(_pipes),
+            uri => _ = browser.GetAsync(uri.AbsoluteUri.Replace("/login?", "/login/deny?")), _ => { }, TimeSpan.FromSeconds(10), default));
+        Assert.Equal("Вхід скасовано в браузері.", denied.Message);
     }
 
     [Fact]

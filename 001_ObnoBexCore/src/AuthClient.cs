@@ -65,27 +65,48 @@ public sealed class AuthClient(HttpClient http, Uri authBase)
         {
             var port = ((IPEndPoint)listener.LocalEndpoint).Port;
             var state = Convert.ToHexString(RandomNumberGenerator.GetBytes(16)).ToLowerInvariant();
-            openBrowser(new Uri(authBase, $"login?port={port}&state={state}"));
-            while (true)
+            var result = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
+
+            // Each connection is answered on its own: a browser may open idle ones ahead of time.
+            async Task Answer(TcpClient client)
             {
-                using var client = await listener.AcceptTcpClientAsync(cts.Token);
-                await using var stream = client.GetStream();
-                using var reader = new StreamReader(stream, Encoding.ASCII, leaveOpen: true);
-                // "GET /callback?code=…&state=… HTTP/1.1"; the headers that follow are not needed.
-                var target = (await reader.ReadLineAsync(cts.Token))?.Split(' ') is [_, var t, ..] ? t : "";
-                var query = HttpUtility.ParseQueryString(target.Contains('?') ? target[(target.IndexOf('?') + 1)..] : "");
-                var ours = target.StartsWith("/callback", StringComparison.Ordinal) && query["state"] == state;
-                await Reply(stream, ours ? 200 : 404, ours ? "Готово. Поверніться до лаунчера." : "");
-                if (!ours) continue;
-                if (query["code"] is { Length: > 0 } code) return code;
-                throw new AuthException(query["error"] is "access_denied" ? "Вхід скасовано в браузері." : "Сайт не підтвердив вхід. Спробуйте ще раз.");
+                using (client)
+                {
+                    try
+                    {
+                        await using var stream = client.GetStream();
+                        using var reader = new StreamReader(stream, Encoding.ASCII, leaveOpen: true);
+                        // "GET /callback?code=…&state=… HTTP/1.1"; the headers that follow are not needed.
+                        var target = (await reader.ReadLineAsync(cts.Token))?.Split(' ') is [_, var t, ..] ? t : "";
+                        var query = HttpUtility.ParseQueryString(target.Contains('?') ? target[(target.IndexOf('?') + 1)..] : "");
+                        var ours = target.StartsWith("/callback", StringComparison.Ordinal) && query["state"] == state;
+                        await Reply(stream, ours ? 200 : 404, ours ? "Готово. Поверніться до лаунчера." : "");
+                        if (!ours) return;
+                        if (query["code"] is { Length: > 0 } code) result.TrySetResult(code);
+                        else result.TrySetException(new AuthException(query["error"] is "access_denied"
+                            ? "Вхід скасовано в браузері." : "Сайт не підтвердив вхід. Спробуйте ще раз."));
+                    }
+                    catch (Exception e) when (e is IOException or OperationCanceledException) { }
+                }
             }
+
+            _ = Task.Run(async () =>
+            {
+                try { while (true) _ = Answer(await listener.AcceptTcpClientAsync(cts.Token)); }
+                catch (Exception e) when (e is SocketException or OperationCanceledException or ObjectDisposedException) { }
+            }, CancellationToken.None);
+            openBrowser(new Uri(authBase, $"login?port={port}&state={state}"));
+            return await result.Task.WaitAsync(cts.Token);
         }
         catch (OperationCanceledException) when (!ct.IsCancellationRequested)
         {
             throw new AuthException("Час на вхід минув. Натисніть «Увійти через Discord» ще раз.");
         }
-        finally { listener.Stop(); }
+        finally
+        {
+            cts.Cancel();
+            listener.Stop();
+        }
     }
 
     static async Task Reply(Stream stream, int status, string text)
