@@ -365,7 +365,7 @@ public sealed class ClientSync
         return false;
     }
 
-    private static bool CanWriteTo(string directory)
+    internal static bool CanWriteTo(string directory)
     {
         var probe = Path.Combine(directory, ".royal-write-test-" + Guid.NewGuid().ToString("N")[..8]);
         try { File.WriteAllBytes(probe, []); File.Delete(probe); return true; }

@@ -69,19 +69,12 @@ public static class Installer
         }
         if (!string.IsNullOrEmpty(prefs.GtaPath) && IsInside(root, prefs.GtaPath))
             return "Не встановлюйте Sunvale RP у папку GTA V — оберіть окрему папку.";
-        try
-        {
-            Directory.CreateDirectory(root);
-            var probe = Path.Combine(root, ".write-test");
-            File.WriteAllBytes(probe, []);
-            File.Delete(probe);
-            return null;
-        }
-        catch (Exception e) when (e is IOException or UnauthorizedAccessException)
-        {
-            return "Немає дозволу на запис у цю папку. Оберіть іншу.";
-        }
+        try { Directory.CreateDirectory(root); }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException) { return NoWrite; }
+        return ClientSync.CanWriteTo(root) ? null : NoWrite;
     }
+
+    const string NoWrite = "Немає дозволу на запис у цю папку. Оберіть іншу.";
 
     static bool IsInside(string path, string folder) =>
         SamePath(path, folder) || Path.GetFullPath(path).StartsWith(Path.TrimEndingDirectorySeparator(Path.GetFullPath(folder)) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
