@@ -162,8 +162,13 @@ public sealed class ClientSync
             finally
             {
                 // Runs even on failure or cancel, so files already downloaded are remembered and
-                // not fetched again next time.
-                SaveState(Merge(state, newState));
+                // not fetched again next time. With forceRehash state is empty, so the entries of
+                // files that left the manifest are taken from previous, for a later run's cleanup.
+                var listedNow = manifest.Files.Select(f => ManifestPaths.Normalize(f.Path)).ToHashSet(StringComparer.OrdinalIgnoreCase);
+                var kept = forceRehash
+                    ? new SyncState { Version = previous.Version, Files = previous.Files.Where(e => !listedNow.Contains(ManifestPaths.Normalize(e.Key))).ToDictionary(StringComparer.OrdinalIgnoreCase) }
+                    : state;
+                SaveState(Merge(kept, newState));
             }
 
             ct.ThrowIfCancellationRequested();
@@ -179,7 +184,7 @@ public sealed class ClientSync
         // Фаза 3: прибираємо файли, яких більше немає в маніфесті.
         progress?.Report(new SyncProgress(SyncPhase.Cleanup, downloadTotal, downloadTotal, manifest.Files.Count, manifest.Files.Count));
         int removed = 0;
-        var listed = manifest.Files.Select(f => ManifestPaths.Normalize(f.Path)).ToHashSet();
+        var listed = manifest.Files.Select(f => ManifestPaths.Normalize(f.Path)).ToHashSet(StringComparer.OrdinalIgnoreCase);
         // Uses previous, not state, so forceRehash does not stop the removal of files that left
         // the manifest.
         foreach (var key in previous.Files.Keys.Where(k => !listed.Contains(ManifestPaths.Normalize(k))).ToList())

@@ -145,6 +145,7 @@ public sealed class DiscordApp(string pipePrefix = "discord-ipc-")
             try { await pipe.ConnectAsync(150, ct); return pipe; }      // 150 мс на слот: 10 х 150 мс до 1,5 с очікування
             catch (Exception ex) when (ex is TimeoutException or IOException or UnauthorizedAccessException)
                 { await pipe.DisposeAsync(); }
+            catch (OperationCanceledException) { await pipe.DisposeAsync(); throw; }
         }
         return null;
     }
