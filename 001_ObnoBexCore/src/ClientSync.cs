@@ -101,6 +101,8 @@ public sealed class ClientSync
             filesDone++;
         }
 
+        var listed = manifest.Files.Select(f => ManifestPaths.Normalize(f.Path)).ToHashSet(StringComparer.OrdinalIgnoreCase);
+
         // Фаза 2: завантаження відсутніх/змінених файлів. Черга ділиться між воркерами;
         // будь-яка помилка зупиняє всі, тимчасовий файл видаляється, щоб не залишати сміття.
         long downloadTotal = missing.Sum(f => (long)f.Size), downloadDone = 0;
@@ -164,9 +166,8 @@ public sealed class ClientSync
                 // Runs even on failure or cancel, so files already downloaded are remembered and
                 // not fetched again next time. With forceRehash state is empty, so the entries of
                 // files that left the manifest are taken from previous, for a later run's cleanup.
-                var listedNow = manifest.Files.Select(f => ManifestPaths.Normalize(f.Path)).ToHashSet(StringComparer.OrdinalIgnoreCase);
                 var kept = forceRehash
-                    ? new SyncState { Version = previous.Version, Files = previous.Files.Where(e => !listedNow.Contains(ManifestPaths.Normalize(e.Key))).ToDictionary(StringComparer.OrdinalIgnoreCase) }
+                    ? new SyncState { Version = previous.Version, Files = previous.Files.Where(e => !listed.Contains(ManifestPaths.Normalize(e.Key))).ToDictionary(StringComparer.OrdinalIgnoreCase) }
                     : state;
                 SaveState(Merge(kept, newState));
             }
@@ -184,7 +185,6 @@ public sealed class ClientSync
         // Фаза 3: прибираємо файли, яких більше немає в маніфесті.
         progress?.Report(new SyncProgress(SyncPhase.Cleanup, downloadTotal, downloadTotal, manifest.Files.Count, manifest.Files.Count));
         int removed = 0;
-        var listed = manifest.Files.Select(f => ManifestPaths.Normalize(f.Path)).ToHashSet(StringComparer.OrdinalIgnoreCase);
         // Uses previous, not state, so forceRehash does not stop the removal of files that left
         // the manifest.
         foreach (var key in previous.Files.Keys.Where(k => !listed.Contains(ManifestPaths.Normalize(k))).ToList())
