@@ -1,4 +1,3 @@
-using System.Net;
 using System.Security.Cryptography;
 using System.Text.Json.Nodes;
 using ObnoBex.Core;
@@ -11,19 +10,10 @@ public sealed class ClientSyncTests
     readonly string _source = Directory.CreateTempSubdirectory().FullName;
     readonly string _cdn = Directory.CreateTempSubdirectory().FullName;
     readonly string _client = Directory.CreateTempSubdirectory().FullName;
+    readonly int _port = Sandbox.FreePort();
     string _key = "";
 
-    /// <summary>Answers from a published CDN folder, as the CDN stand-in does.</summary>
-    sealed class FolderHandler(string root) : HttpMessageHandler
-    {
-        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
-        {
-            var path = Path.Combine(root, request.RequestUri!.AbsolutePath.TrimStart('/'));
-            return Task.FromResult(File.Exists(path)
-                ? new HttpResponseMessage(HttpStatusCode.OK) { Content = new ByteArrayContent(File.ReadAllBytes(path)) }
-                : new HttpResponseMessage(HttpStatusCode.NotFound));
-        }
-    }
+    public ClientSyncTests() => _ = Cdn.Serve(_cdn, _port);
 
     void Write(string relative, string text)
     {
@@ -34,7 +24,7 @@ public sealed class ClientSyncTests
 
     void Publish() => _key = Cdn.Publish(_source, _cdn, "1.0");
 
-    ClientSync Sync() => new(new HttpClient(new FolderHandler(_cdn)), _client, new Uri("http://cdn.test/manifest.json"), _key);
+    ClientSync Sync() => new(new HttpClient(), _client, new Uri($"http://127.0.0.1:{_port}/manifest.json"), _key);
 
     async Task<SyncResult> Run(bool forceRehash = false)
     {
