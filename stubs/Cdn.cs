@@ -20,8 +20,12 @@ public static class Cdn
             .ToList();
         object? launcher = launcherExe is null ? null
             : new { version = launcherVersion ?? "99.0.0", sha256 = Store(output, launcherExe), size = new FileInfo(launcherExe).Length };
-        var manifest = JsonSerializer.SerializeToUtf8Bytes(new { version, files, launcher });
+        return WriteSigned(output, JsonSerializer.SerializeToUtf8Bytes(new { version, files, launcher }));
+    }
 
+    /// <summary>Writes out/manifest.json and its signature; returns the public key.</summary>
+    public static string WriteSigned(string output, byte[] manifest)
+    {
         using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
         var keyFile = Path.Combine(output, "signing.key");
         if (File.Exists(keyFile)) key.ImportPkcs8PrivateKey(Convert.FromBase64String(File.ReadAllText(keyFile)), out _);

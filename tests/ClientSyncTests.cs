@@ -38,11 +38,7 @@ public sealed class ClientSyncTests
         var path = Path.Combine(_cdn, "manifest.json");
         var manifest = JsonNode.Parse(File.ReadAllBytes(path))!;
         change(manifest);
-        var bytes = System.Text.Encoding.UTF8.GetBytes(manifest.ToJsonString());
-        using var key = ECDsa.Create();
-        key.ImportPkcs8PrivateKey(Convert.FromBase64String(File.ReadAllText(Path.Combine(_cdn, "signing.key"))), out _);
-        File.WriteAllBytes(path, bytes);
-        File.WriteAllText(path + ".sig", Convert.ToBase64String(key.SignData(bytes, HashAlgorithmName.SHA256)));
+        Cdn.WriteSigned(_cdn, System.Text.Encoding.UTF8.GetBytes(manifest.ToJsonString()));
     }
 
     [Fact]
