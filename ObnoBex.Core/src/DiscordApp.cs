@@ -44,30 +44,30 @@ public sealed class DiscordApp(string pipePrefix = "discord-ipc-")
         {
             // The handshake is the first frame written. Nothing else is sent until READY arrives.
             await WriteAsync(pipe, OpHandshake, new { v = 1, client_id = clientId }, giveUp);
-            string? account = null, accountName = null;
+            string? discordId = null, username = null;
             while (true)
             {
                 // Frames other than PING, CLOSE and READY are read and dropped until READY.
-                var (guild, answer) = await ReadAsync(pipe, giveUp);
+                var (op, json) = await ReadAsync(pipe, giveUp);
                 // A close before READY is taken to mean the Client ID was not recognised.
-                if (guild == OpClose)
-                    throw new AuthException(Rejected, new InvalidOperationException("Discord: " + Message(answer)));
+                if (op == OpClose)
+                    throw new AuthException(Rejected, new InvalidOperationException("Discord: " + Message(json)));
                 // The pong echoes the ping body unchanged.
-                if (guild == OpPing) { await WriteRawAsync(pipe, OpPong, answer, giveUp); continue; }
+                if (op == OpPing) { await WriteRawAsync(pipe, OpPong, json, giveUp); continue; }
 
                 // A body that is not JSON throws JsonException, which the last catch maps to
                 // DiscordAppUnavailableException.
-                using var status = JsonDocument.Parse(answer);
-                if (Str(status.RootElement, "evt") == "READY")
+                using var frame = JsonDocument.Parse(json);
+                if (Str(frame.RootElement, "evt") == "READY")
                 {
                     ready = true;
-                    if (status.RootElement.TryGetProperty("data", out var data) &&
+                    if (frame.RootElement.TryGetProperty("data", out var data) &&
                         data.TryGetProperty("user", out var user))
                     {
-                        account = Str(user, "id");
+                        discordId = Str(user, "id");
                         // global_name wins, username is the fallback. If READY carries no user,
                         // both stay null and Result carries nulls.
-                        accountName = Str(user, "global_name") ?? Str(user, "username");
+                        username = Str(user, "global_name") ?? Str(user, "username");
                     }
                     break;
                 }
@@ -87,12 +87,12 @@ public sealed class DiscordApp(string pipePrefix = "discord-ipc-")
 
             while (true)
             {
-                var (guild, answer) = await ReadAsync(pipe, giveUp);
-                if (guild == OpClose)
-                    throw new DiscordAppUnavailableException("Discord закрив підключення: " + Message(answer));
-                if (guild == OpPing) { await WriteRawAsync(pipe, OpPong, answer, giveUp); continue; }
+                var (op, json) = await ReadAsync(pipe, giveUp);
+                if (op == OpClose)
+                    throw new DiscordAppUnavailableException("Discord закрив підключення: " + Message(json));
+                if (op == OpPing) { await WriteRawAsync(pipe, OpPong, json, giveUp); continue; }
 
-                using var frame = JsonDocument.Parse(answer);
+                using var frame = JsonDocument.Parse(json);
                 // A frame without a string nonce also gives null here and is skipped.
                 if (Str(frame.RootElement, "nonce") != nonce) continue;
 
@@ -100,10 +100,10 @@ public sealed class DiscordApp(string pipePrefix = "discord-ipc-")
                 {
                     // The "denied" and "cancel" substrings are matched case-insensitively. Any
                     // other error text gets the retry message.
-                    var denied = Message(answer);
+                    var error = Message(json);
                     throw new AuthException(
-                        denied.Contains("denied", StringComparison.OrdinalIgnoreCase) ||
-                        denied.Contains("cancel", StringComparison.OrdinalIgnoreCase)
+                        error.Contains("denied", StringComparison.OrdinalIgnoreCase) ||
+                        error.Contains("cancel", StringComparison.OrdinalIgnoreCase)
                             ? "Вхід скасовано в Discord."
                             : "Discord не підтвердив вхід. Спробуйте ще раз.");
                 }
@@ -111,7 +111,7 @@ public sealed class DiscordApp(string pipePrefix = "discord-ipc-")
                 // An empty code counts as an unexpected reply, not a success.
                 if (frame.RootElement.TryGetProperty("data", out var data) &&
                     Str(data, "code") is { Length: > 0 } code)
-                    return new Result(code, account, accountName);
+                    return new Result(code, discordId, username);
 
                 throw new AuthException("Discord повернув неочікувану відповідь. Спробуйте ще раз.");
             }
