@@ -105,7 +105,7 @@ public sealed class ClientSync
 
         // Фаза 2: завантаження відсутніх/змінених файлів. Черга ділиться між воркерами;
         // будь-яка помилка зупиняє всі, тимчасовий файл видаляється, щоб не залишати сміття.
-        long downloadTotal = missing.Sum(f => (long)f.Size), downloadDone = 0;
+        long downloadTotal = missing.Sum(f => f.Size), downloadDone = 0;
         int downloaded = 0;
         if (missing.Count > 0)
         {

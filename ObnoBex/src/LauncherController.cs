@@ -49,7 +49,7 @@ public sealed partial class LauncherController : IDisposable
             || (_portable && _prefs.InstallDir is string dir && dir.Length > 0 && Directory.Exists(Installer.ClientDir(dir))))
             _settings.InstallRoot = _prefs.InstallDir;
 
-        _http = new System.Net.Http.HttpClient(new SocketsHttpHandler
+        _http = new HttpClient(new SocketsHttpHandler
         {
             PooledConnectionLifetime = TimeSpan.FromMinutes(5),
             AutomaticDecompression = System.Net.DecompressionMethods.All,
@@ -793,7 +793,7 @@ public sealed partial class LauncherController : IDisposable
         string? clientVersion = null;
         try
         {
-            var statePath = Path.Combine(clientDir, ".royal", "state.json");
+            var statePath = Path.Combine(clientDir, ClientSync.StateFolderName, "state.json");
             if (File.Exists(statePath))
             {
                 using var doc = JsonDocument.Parse(File.ReadAllText(statePath));
