@@ -73,8 +73,7 @@ public static class FileLocks
                 var reason = 0u;
                 // With a null buffer and count 0, this call only reports how many entries are
                 // needed. A return of 0 means nobody holds the file, and the method returns empty.
-                var r = RmGetList(session, out needed, ref count, null, ref reason);
-                if (r != ErrorMoreData || needed == 0) return names;
+                if (RmGetList(session, out needed, ref count, null, ref reason) != ErrorMoreData || needed == 0) return names;
 
                 var info = new RM_PROCESS_INFO[needed];
                 // count goes in as the array capacity and comes back as the number filled, which
