@@ -31,7 +31,10 @@ public sealed class ClientSync
     }
 
     private string StateDir => Path.Combine(_root, StateFolderName);
-    private string StateFile => Path.Combine(StateDir, "state.json");
+    private string StateFile => StateFileIn(_root);
+
+    /// <summary>Стан синхронізації (state.json) у папці <paramref name="clientDirectory"/>.</summary>
+    public static string StateFileIn(string clientDirectory) => Path.Combine(clientDirectory, StateFolderName, "state.json");
     private string TempDir => Path.Combine(StateDir, "tmp");
 
     public Uri ObjectUri(string sha256) => new(_manifestUrl, ClientManifest.ObjectPath(sha256));

@@ -88,7 +88,7 @@ public static class Installer
 
     /// <summary>Чи вже є завантажені файли гри в цьому корені (однаково для будь-яких налаштувань гравця).</summary>
     public static bool HasFilesFor(string root, UserPreferences prefs) =>
-        File.Exists(Path.Combine(ClientDir(root), ClientSync.StateFolderName, "state.json"));
+        File.Exists(ClientSync.StateFileIn(ClientDir(root)));
 
     /// <summary>Скільки байтів файлів гри перейде з поточного кореня в <paramref name="root"/>.</summary>
     public static long BytesToCopy(string root, UserPreferences prefs)

@@ -793,7 +793,7 @@ public sealed partial class LauncherController : IDisposable
         string? clientVersion = null;
         try
         {
-            var statePath = Path.Combine(clientDir, ClientSync.StateFolderName, "state.json");
+            var statePath = ClientSync.StateFileIn(clientDir);
             if (File.Exists(statePath))
             {
                 using var doc = JsonDocument.Parse(File.ReadAllText(statePath));
