@@ -12,7 +12,7 @@ namespace ObnoBex
         private static readonly string InstanceMutex = "Local\\ZenleRa.Launcher" + (LauncherPaths.Sandbox != null ? ".Sandbox" : "");
         private static readonly string ActivateEvent = InstanceMutex + ".Activate";
 
-        [System.STAThread]
+        [STAThread]
         public static int Main(string[] args)
         {
             if (args.Contains("--uninstall")) return Uninstall();
